@@ -9,11 +9,7 @@ using UnityEngine;
 using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
 using UnityEngine.AddressableAssets;
-using RoR2.ExpansionManagement;
 using UnityEngine.Rendering;
-using RoR2.ContentManagement;
-using RoR2.Skills;
-using RoR2.EntitlementManagement;
 
 namespace PEPLEPESOREX
 {
