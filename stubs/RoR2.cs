@@ -18,7 +18,7 @@ namespace RoR2
     {
         private Action onAvailable;
 
-        public bool available { get; private set; }
+        private bool available;
 
         public void CallWhenAvailable(Action callback)
         {
